@@ -1,0 +1,63 @@
+/*
+ * Shrinks an image to half its width and height and re-encodes it as JPEG into a new in-memory
+ * stream. That stream is positioned at zero, or the method returns null when encoding fails. The
+ * class holds no state between calls, and the upload registration adds it as a singleton.
+ */
+using DalviZa.Common.UploadFile.Extensions;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats;
+using SixLabors.ImageSharp.Formats.Jpeg;
+using SixLabors.ImageSharp.Processing;
+
+namespace DalviZa.Common.UploadFile;
+
+public class ImageHelper : IImageHelper
+{
+        /// <summary>
+        /// 图片等比例压缩
+        /// </summary>
+        /// <param name="orign">原图流</param>
+        public Stream ImageCompress(Stream orign, int quality)
+        {
+                #region 压缩
+                var buffer = orign.ToMemoryStream();
+                IImageDecoder imgDecoder = new JpegDecoder { IgnoreMetadata = true };
+                using (var image = Image.Load(orign))
+                {
+                        // Integer division halves each side, so an 801×601 image becomes 400×300.
+                        image.Mutate(x => x.Resize(image.Width / 2, image.Height / 2));
+                        var encoder = new JpegEncoder { Quality = quality, };
+                        var outputStream = new MemoryStream();
+                        try
+                        {
+                                if (quality == 0 || quality > 100)
+                                {
+                                        quality = 100;
+                                }
+                                // The encoded bytes go into a stream the caller then owns.
+                                // Rewinding it to position zero lets the caller read it from the
+                                // start without seeking.
+                                image.Save(outputStream, encoder);
+                                outputStream.Position = 0;
+                        }
+                        catch
+                        {
+                                // On any encoding error, the partly written stream is released and
+                                // the caller gets null instead of an exception.
+                                outputStream.Dispose();
+                                outputStream = null;
+                                return null;
+                        }
+                        finally
+                        {
+                                if (image != null)
+                                {
+                                        image.Dispose();
+                                }
+                        }
+              
+                        return outputStream;
+                }
+                #endregion
+        }
+}

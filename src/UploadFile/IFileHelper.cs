@@ -60,3 +60,10 @@ public interface IFileHelper
     Task<string> GetDirectLinkAsync(IFreeSql fsql, string code);
     string GetDirectLink(FileAttachment vm);
 }
+
+/// <summary>
+/// The upload helper of the typed container T, registered by AddUploadFile&lt;T&gt;.
+/// </summary>
+public interface IFileHelper<T> : IFileHelper
+{
+}

@@ -44,6 +44,8 @@ namespace DalviZa.Common.FileStoring.Minio
             var minioClientBuilder = new MinioClient()
                 .WithEndpoint(options.EndPoint ?? options.MinioEndpoint)
                 .WithCredentials(options.AccessKey ?? options.MinioAccessKey, options.SecretKey ?? options.MinioSecretKey)
+                // Ranged reads fail on Minio 7.0.0's own handling of 206: see PartialContentAsOkHandler.
+                .WithHttpClient(PartialContentAsOkHandler.HttpClient())
             ;
 
             // Only the newer WithSSL flag decides whether the client connects over SSL.

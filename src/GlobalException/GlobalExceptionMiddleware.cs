@@ -1,10 +1,11 @@
 /*
- * Wraps the rest of the pipeline. When a later component throws, it writes a fixed message with a
- * JSON content type instead of letting the exception propagate. Any failure while writing that
+ * Wraps the rest of the pipeline. When a later component throws, it writes a fixed message as
+ * JSON instead of letting the exception propagate. Any failure while writing that
  * reply is rethrown unchanged.
  */
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 
 namespace DalviZa.Common.GlobalException;
 
@@ -45,7 +46,7 @@ public class GlobalExceptionMiddleware
             // The status is set to 200 before the body is built, so the reply's code field reads
             // 200. Setting it after the response has started throws, and the catch rethrows that.
             context.Response.StatusCode = 200;
-            return context.Response.WriteAsync(new { code = context.Response.StatusCode, msg = "Something went wrong !Internal Server Error" }.ToString());
+            return context.Response.WriteAsync(JsonConvert.SerializeObject(new { code = context.Response.StatusCode, msg = "Something went wrong !Internal Server Error" }));
         }
         catch (Exception)
         {

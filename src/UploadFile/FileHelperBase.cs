@@ -252,6 +252,18 @@ namespace DalviZa.Common.UploadFile
             // The storing name must be built the same way here as in every reader. Minio names are
             // "group/path" and local names are just the path.
             var storeName = GetStoringName(vm);
+            // An image also gets a compressed copy at PreviewPath, which is a storing name in every
+            // mode but Minio's, where it is a link. The original is then stored from its first byte.
+            if (_options.UsePreviewImage && compressImage && _options.SaveFileMode != SaveFileModeEnum.Minio && Image.DetectFormat(fileData) != null)
+            {
+                fileData.Position = 0;
+                using var preview = _imageHelper.ImageCompress(fileData, _options.Quality);
+                if (preview != null)
+                {
+                    await _fileContainer.SaveAsync(vm.PreviewPath, preview);
+                }
+                fileData.Position = 0;
+            }
             await _fileContainer.SaveAsync(storeName, fileData);
             if (fsql != null)
             {

@@ -22,7 +22,9 @@ public class ImageHelper : IImageHelper
                 #region 压缩
                 var buffer = orign.ToMemoryStream();
                 IImageDecoder imgDecoder = new JpegDecoder { IgnoreMetadata = true };
-                using (var image = Image.Load(orign))
+                // ToMemoryStream has read orign to its end: the image is decoded from the copy.
+                buffer.Position = 0;
+                using (var image = Image.Load(buffer))
                 {
                         // Integer division halves each side, so an 801×601 image becomes 400×300.
                         image.Mutate(x => x.Resize(image.Width / 2, image.Height / 2));

@@ -87,8 +87,8 @@ public static class ServiceCollectionExtensions
            
         }
         /// <summary>
-        /// Registers options, storage and IFileHelper&lt;TContainer&gt; for TContainer alone; this
-        /// overload adds no IImageHelper.
+        /// Registers options, storage and IFileHelper&lt;TContainer&gt; for TContainer alone, and
+        /// the shared IImageHelper.
         /// </summary>
         public static void AddUploadFile<TContainer>(this IServiceCollection services, string configurationSectionName = "FileUploadOptions" )
         {
@@ -129,5 +129,6 @@ public static class ServiceCollectionExtensions
                 }
 
                 services.TryAddTransient<IFileHelper<TContainer>, FileHelper<TContainer>>();
+                services.TryAddSingleton<IImageHelper, ImageHelper>();
         }
 }

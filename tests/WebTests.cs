@@ -1,0 +1,53 @@
+using DalviZa.Common.GlobalException;
+using DalviZa.Common.UploadFile;
+using DalviZa.Platform.Filters;
+using FreeSql;
+using Microsoft.AspNetCore.TestHost;
+using Newtonsoft.Json.Linq;
+using static Tests.TestApp;
+
+namespace Tests;
+
+public class WebTests
+{
+    private static async Task<(WebApplication, HttpClient)> Start(Dictionary<string, string?> settings, Action<IServiceCollection> services, Action<WebApplication> pipeline)
+    {
+        var app = Build(settings, services, app =>
+        {
+            pipeline(app);
+            app.MapGet("/fail", string () => throw new InvalidOperationException("broken"));
+        });
+        await app.StartAsync();
+        return (app, app.GetTestClient());
+    }
+
+    [Fact] // J12
+    public async Task Serves_saved_files_under_uploads()
+    {
+        var settings = Settings("FileUploadOptions", "Local");
+        var (app, client) = await Start(settings, s => s.AddUploadFile(), app => app.UseUploadStaticFiles());
+        var png = Png().ToArray();
+        var saved = await app.Services.GetRequiredService<IFileHelper>().SaveFileAsync(new MemoryStream(png), new InMemoryFreeSql(), "a.png", "docs");
+        Assert.Equal(png, await client.GetByteArrayAsync($"/uploads/{saved.Data.Path}"));
+    }
+
+    [Theory] // J19
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Exception_handler_answers_with_a_json_failure(bool returnDetailInfo)
+    {
+        var (_, client) = await Start([], s => s.Configure<GlobalExceptionOptions>(o => o.ReturnDetailInfo = returnDetailInfo),
+            app => app.UseGlobalExceptionHandler());
+        var body = JObject.Parse(await client.GetStringAsync("/fail"));
+        Assert.Equal((false, "系统内部错误"), (body.Value<bool>("Successful"), body.Value<string>("Msg")));
+        Assert.Equal(returnDetailInfo ? "broken" : null, (string?)body.SelectToken("Data.Message"));
+    }
+
+    [Fact] // J20
+    public async Task Middleware_answers_with_json()
+    {
+        var (_, client) = await Start([], _ => { }, app => app.UseMiddleware<GlobalExceptionMiddleware>());
+        var body = JObject.Parse(await client.GetStringAsync("/fail"));
+        Assert.Equal((200, "Something went wrong !Internal Server Error"), (body.Value<int>("code"), body.Value<string>("msg")));
+    }
+}

@@ -13,7 +13,10 @@ const cursors = new Map(); // id -> { ns, docs }
 let nextCursorId = 1n, nextRequestId = 1, connections = 0;
 
 const value = (v) => (v && typeof v.toNumber === 'function' ? v.toNumber() : v instanceof Date ? v.getTime() : v?.valueOf());
-const same = (a, b) => BSON.serialize({ v: a }).equals(BSON.serialize({ v: b }));
+// Numbers are equal by value whatever their BSON type (the driver asks for chunk n as a long).
+const same = (a, b) => (typeof value(a) === 'number' && typeof value(b) === 'number'
+  ? value(a) === value(b)
+  : BSON.serialize({ v: a }).equals(BSON.serialize({ v: b })));
 const isOperator = (v) => v && typeof v === 'object' && Object.keys(v).some((k) => k.startsWith('$'));
 
 function matches(doc, filter = {}) {

@@ -164,6 +164,8 @@ public class LocalUploadTests
         var compressed = new ImageHelper().ImageCompress(Png(64, 48), 0);
         var image = Image.Identify(compressed, out var format);
         Assert.Equal((32, 24, JpegFormat.Instance), (image.Width, image.Height, format));
+        // A quality of 0 stands for 100.
+        Assert.Equal(Read(new ImageHelper().ImageCompress(Png(64, 48), 100)), Read(new ImageHelper().ImageCompress(Png(64, 48), 0)));
     }
 
     [Fact] // J21

@@ -28,7 +28,6 @@ public class ImageHelper : IImageHelper
                 {
                         // Integer division halves each side, so an 801×601 image becomes 400×300.
                         image.Mutate(x => x.Resize(image.Width / 2, image.Height / 2));
-                        var encoder = new JpegEncoder { Quality = quality, };
                         var outputStream = new MemoryStream();
                         try
                         {
@@ -36,6 +35,8 @@ public class ImageHelper : IImageHelper
                                 {
                                         quality = 100;
                                 }
+                                // Built after the check above, so that 0 or over 100 encodes at 100.
+                                var encoder = new JpegEncoder { Quality = quality, };
                                 // The encoded bytes go into a stream the caller then owns.
                                 // Rewinding it to position zero lets the caller read it from the
                                 // start without seeking.

@@ -63,14 +63,7 @@ public class FileSystemFileProvider(string containerName, string uploadDir) : IF
     public async Task<Stream> GetOrNullAsync(string name, long offset, long length, CancellationToken cancellationToken = default)
     {
         await using var file = await GetOrNullAsync(name, cancellationToken);
-        if (file == null)
-        {
-            return null;
-        }
-        var buffer = new byte[Math.Max(0, Math.Min(length, file.Length - offset))];
-        file.Position = offset;
-        await file.ReadExactlyAsync(buffer, cancellationToken);
-        return new MemoryStream(buffer);
+        return file == null ? null : await StreamRange.ReadAsync(file, offset, length, cancellationToken);
     }
 
     /// <summary>

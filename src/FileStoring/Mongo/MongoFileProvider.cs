@@ -40,17 +40,20 @@ public class MongoFileProvider(string containerName, IGridFSBucket bucket) : IFi
 
     public async Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default)
     {
-        if (!overrideExisting && await ExistsAsync(name, cancellationToken))
+        var existing = await FindAsync(name, cancellationToken);
+        if (!overrideExisting && existing.Count > 0)
         {
             throw new IOException($"文件已存在: {name}");
         }
-        await DeleteAsync(name, cancellationToken);
+        await DeleteAsync(existing, cancellationToken);
         await bucket.UploadFromStreamAsync(name, stream, cancellationToken: cancellationToken);
     }
 
-    public async Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default)
+    public async Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default) =>
+        await DeleteAsync(await FindAsync(name, cancellationToken), cancellationToken);
+
+    private async Task<bool> DeleteAsync(List<GridFSFileInfo> files, CancellationToken cancellationToken)
     {
-        var files = await FindAsync(name, cancellationToken);
         foreach (var file in files)
         {
             await bucket.DeleteAsync(file.Id, cancellationToken);
@@ -64,35 +67,24 @@ public class MongoFileProvider(string containerName, IGridFSBucket bucket) : IFi
     public async Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default) =>
         await bucket.OpenDownloadStreamByNameAsync(name, cancellationToken: cancellationToken);
 
-    public async Task<Stream> GetOrNullAsync(string name, CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            return await GetAsync(name, cancellationToken);
-        }
-        catch (GridFSFileNotFoundException)
-        {
-            return null;
-        }
-    }
+    public Task<Stream> GetOrNullAsync(string name, CancellationToken cancellationToken = default) =>
+        OpenOrNullAsync(name, null, cancellationToken);
 
     public async Task<Stream> GetOrNullAsync(string name, long offset, long length, CancellationToken cancellationToken = default)
     {
-        Stream file;
+        await using var file = await OpenOrNullAsync(name, new GridFSDownloadByNameOptions { Seekable = true }, cancellationToken);
+        return file == null ? null : await StreamRange.ReadAsync(file, offset, length, cancellationToken);
+    }
+
+    private async Task<Stream> OpenOrNullAsync(string name, GridFSDownloadByNameOptions options, CancellationToken cancellationToken)
+    {
         try
         {
-            file = await bucket.OpenDownloadStreamByNameAsync(name, new GridFSDownloadByNameOptions { Seekable = true }, cancellationToken);
+            return await bucket.OpenDownloadStreamByNameAsync(name, options, cancellationToken);
         }
         catch (GridFSFileNotFoundException)
         {
             return null;
-        }
-        await using (file)
-        {
-            var buffer = new byte[Math.Max(0, Math.Min(length, file.Length - offset))];
-            file.Position = offset;
-            await file.ReadExactlyAsync(buffer, cancellationToken);
-            return new MemoryStream(buffer);
         }
     }
 

@@ -58,11 +58,16 @@ public class MinioFileProvider : IFileProvider
         {
             await _client.MakeBucketAsync(new MakeBucketArgs().WithBucket(bucket), cancellationToken);
         }
-        var data = new MemoryStream();
-        await stream.CopyToAsync(data, cancellationToken);
-        data.Position = 0;
+        // The object's size must be known up front: only a stream that can't tell it is read into memory.
+        var data = stream;
+        if (!stream.CanSeek)
+        {
+            data = new MemoryStream();
+            await stream.CopyToAsync(data, cancellationToken);
+            data.Position = 0;
+        }
         await _client.PutObjectAsync(new PutObjectArgs().WithBucket(bucket).WithObject(key)
-            .WithStreamData(data).WithObjectSize(data.Length), cancellationToken);
+            .WithStreamData(data).WithObjectSize(data.Length - data.Position), cancellationToken);
     }
 
     public async Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default)

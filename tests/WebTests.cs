@@ -3,6 +3,7 @@ using DalviZa.Common.UploadFile;
 using DalviZa.Platform.Filters;
 using FreeSql;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Logging.Testing;
 using Newtonsoft.Json.Linq;
 using static Tests.TestApp;
 
@@ -46,8 +47,10 @@ public class WebTests
     [Fact] // J20
     public async Task Middleware_answers_with_json()
     {
-        var (_, client) = await Start([], _ => { }, app => app.UseMiddleware<GlobalExceptionMiddleware>());
-        var body = JObject.Parse(await client.GetStringAsync("/fail"));
-        Assert.Equal((200, "Something went wrong !Internal Server Error"), (body.Value<int>("code"), body.Value<string>("msg")));
+        var (app, client) = await Start([], s => s.AddFakeLogging(), app => app.UseMiddleware<GlobalExceptionMiddleware>());
+        var response = await client.GetAsync("/fail");
+        var body = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal((500, 500, "Something went wrong !Internal Server Error"), ((int)response.StatusCode, body.Value<int>("code"), body.Value<string>("msg")));
+        Assert.Contains(app.Services.GetFakeLogCollector().GetSnapshot(), log => log.Exception?.Message == "broken");
     }
 }

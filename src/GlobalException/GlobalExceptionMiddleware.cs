@@ -1,6 +1,6 @@
 /*
- * Wraps the rest of the pipeline. When a later component throws, it writes a fixed message as
- * JSON instead of letting the exception propagate. Any failure while writing that
+ * Wraps the rest of the pipeline. When a later component throws, it logs the exception and writes
+ * a fixed message as JSON instead of letting the exception propagate. Any failure while writing that
  * reply is rethrown unchanged.
  */
 using Microsoft.AspNetCore.Http;
@@ -15,9 +15,10 @@ public class GlobalExceptionMiddleware
 
     readonly ILogger _logger;
     public GlobalExceptionMiddleware(RequestDelegate next
-        )
+        , ILogger<GlobalExceptionMiddleware> logger)
     {
         _next = next;
+        _logger = logger;
     }
 
     public async Task InvokeAsync(HttpContext httpContext)
@@ -30,6 +31,7 @@ public class GlobalExceptionMiddleware
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, ex.Message);
             await HandleGlobalExceptionAsync(httpContext, ex);
         }
     }
@@ -43,9 +45,9 @@ public class GlobalExceptionMiddleware
         {
             //错误默认响应内容
             context.Response.ContentType = "application/json";
-            // The status is set to 200 before the body is built, so the reply's code field reads
-            // 200. Setting it after the response has started throws, and the catch rethrows that.
-            context.Response.StatusCode = 200;
+            // The status is set to 500 before the body is built, so the reply's code field reads
+            // 500. Setting it after the response has started throws, and the catch rethrows that.
+            context.Response.StatusCode = 500;
             return context.Response.WriteAsync(JsonConvert.SerializeObject(new { code = context.Response.StatusCode, msg = "Something went wrong !Internal Server Error" }));
         }
         catch (Exception)

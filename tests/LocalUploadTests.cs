@@ -2,6 +2,7 @@ using System.IO.Compression;
 using DalviZa.Common.FileStoring;
 using DalviZa.Common.UploadFile;
 using DalviZa.Common.UploadFile.Extensions;
+using DalviZa.Common.UploadFile.Model;
 using FreeSql;
 using OpenMcdf;
 using SixLabors.ImageSharp;
@@ -110,6 +111,12 @@ public class LocalUploadTests
         Assert.Equal(docx.Length, (await helper.GetVMByCodeAsync(_fsql, old.Code))!.Length);
         var backup = Assert.Single(Directory.GetFiles(Path.Combine(_settings["FileUploadOptions:UploadDir"]!, "backups", old.Code)));
         Assert.Equal(Pdf().ToArray(), File.ReadAllBytes(backup));
+        // A record kept under Minio's naming (group/path) is overwritten where it is read.
+        var dir = Directory.CreateDirectory(Path.Combine(_settings["FileUploadOptions:UploadDir"]!, "group")).FullName;
+        File.WriteAllBytes(Path.Combine(dir, "m.pdf"), Pdf().ToArray());
+        await _fsql.Insert(new FileAttachment { Code = "minio", FileExt = "pdf", Path = "m.pdf", GroupName = "group", SaveFileMode = SaveFileModeEnum.Minio }).ExecuteAffrowsAsync();
+        Assert.True((await helper.OverwriteFileAsync(new MemoryStream(docx), _fsql, "m.docx", "minio")).Successful);
+        Assert.Equal(docx, await helper.GetFileByteByCodeAsync(_fsql, "minio"));
     }
 
     [Fact]

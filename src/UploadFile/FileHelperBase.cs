@@ -643,7 +643,7 @@ namespace DalviZa.Common.UploadFile
             }
 
             //获取新文件的存储名字
-            if(_options.SaveFileMode == SaveFileModeEnum.Minio)
+            if(source.SaveFileMode == SaveFileModeEnum.Minio)
             {
                 newGetStoringPath = source.GroupName + "/" + source.Path;
 

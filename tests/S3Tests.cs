@@ -2,6 +2,7 @@ using DalviZa.Common.FileStoring;
 using DalviZa.Common.UploadFile;
 using DalviZa.Common.UploadFile.Model;
 using FreeSql;
+using Minio;
 using SixLabors.ImageSharp;
 using static Tests.TestApp;
 
@@ -58,6 +59,15 @@ public class S3Tests
         await container.SaveAsync("c.txt", Bytes("default bucket"), overrideExisting: true);
         Assert.Equal($"http://{Setting("S3_ENDPOINT")}/common/c.txt", container.DirectLink("c.txt"));
         Assert.Equal("default bucket"u8.ToArray(), Read(await container.GetOrNullAsync("c.txt")));
+    }
+
+    [Fact]
+    public void Minio_takes_the_legacy_settings()
+    {
+        var services = Build(Settings("FileUploadOptions", "Minio", ("MinioEndpoint", "files.test"), ("MinioAccessKey", "S3RVER"),
+            ("MinioSecretKey", "S3RVER"), ("MinioWithSSL", "true")), s => s.AddUploadFile()).Services;
+        Assert.True(services.GetRequiredService<IMinioClient>().Config.Secure);
+        Assert.Equal("https://files.test/b/c.txt", services.GetRequiredService<IFileContainer>().DirectLink("b/c.txt"));
     }
 
     [Theory] // J16, J17

@@ -22,7 +22,7 @@ public class MinioFileProvider : IFileProvider
     private readonly bool _singleBucket;
 
     public MinioFileProvider(IMinioClient client, IOptions<MinioFileProviderOptions> options)
-        : this(client, options.Value.ContainerName, options.Value.EndPoint ?? options.Value.MinioEndpoint, options.Value.WithSSL,
+        : this(client, options.Value.ContainerName, options.Value.EndPoint ?? options.Value.MinioEndpoint, options.Value.WithSSL || options.Value.MinioWithSSL,
             options.Value.CreateBucketIfNotExists, options.Value.DefaultBucketName, singleBucket: false)
     {
     }

@@ -48,8 +48,8 @@ namespace DalviZa.Common.FileStoring.Minio
                 .WithHttpClient(PartialContentAsOkHandler.HttpClient())
             ;
 
-            // Only the newer WithSSL flag decides whether the client connects over SSL.
-            if(options.WithSSL)
+            // Either the newer WithSSL flag or the legacy MinioWithSSL flag makes the client connect over SSL.
+            if(options.WithSSL || options.MinioWithSSL)
             {
                 minioClientBuilder.WithSSL();
             }

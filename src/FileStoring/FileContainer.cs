@@ -30,7 +30,7 @@ public FileContainer(IFileContainerFactory blobContainerFactory )
     [Obsolete("请使用GetOrNullAsync")]
     public Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default)
     {
-        return _container.GetAsync(name);
+        return _container.GetAsync(name, cancellationToken);
     }
 
     public Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default)

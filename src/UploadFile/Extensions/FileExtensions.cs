@@ -26,7 +26,7 @@ public static class FileExtensions
                 // ToBytes relies on Length, so it needs a seekable stream. It reads from the
                 // current position and then rewinds the source to zero.
                 Byte[] bytes = new Byte[stream.Length];
-                stream.Read(bytes, 0, bytes.Length);
+                stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
                 stream.Seek(0, SeekOrigin.Begin);
                 return bytes;
         }

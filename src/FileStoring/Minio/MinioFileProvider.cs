@@ -15,25 +15,19 @@ public class MinioFileProvider : IFileProvider
 {
     private readonly IMinioClient _client;
     private readonly string _containerName;
-    private readonly string _endPoint;
-    private readonly bool _withSSL;
     private readonly bool _createBucketIfNotExists;
     private readonly string _bucketName;
     private readonly bool _singleBucket;
 
     public MinioFileProvider(IMinioClient client, IOptions<MinioFileProviderOptions> options)
-        : this(client, options.Value.ContainerName, options.Value.EndPoint ?? options.Value.MinioEndpoint, options.Value.WithSSL || options.Value.MinioWithSSL,
-            options.Value.CreateBucketIfNotExists, options.Value.DefaultBucketName, singleBucket: false)
+        : this(client, options.Value.ContainerName, options.Value.CreateBucketIfNotExists, options.Value.DefaultBucketName, singleBucket: false)
     {
     }
 
-    internal MinioFileProvider(IMinioClient client, string containerName, string endPoint, bool withSSL,
-        bool createBucketIfNotExists, string bucketName, bool singleBucket)
+    internal MinioFileProvider(IMinioClient client, string containerName, bool createBucketIfNotExists, string bucketName, bool singleBucket)
     {
         _client = client;
         _containerName = containerName;
-        _endPoint = endPoint;
-        _withSSL = withSSL;
         _createBucketIfNotExists = createBucketIfNotExists;
         _bucketName = bucketName;
         _singleBucket = singleBucket;
@@ -121,10 +115,13 @@ public class MinioFileProvider : IFileProvider
         return data;
     }
 
+    /// <summary>
+    /// A link under the client's own endpoint, with its scheme (https when it connects over SSL).
+    /// </summary>
     public string DirectLink(string name)
     {
         var (bucket, key) = Locate(name);
-        return $"{(_withSSL ? "https" : "http")}://{_endPoint}/{bucket}/{key}";
+        return $"{_client.Config.Endpoint}/{bucket}/{key}";
     }
 }
 
@@ -171,8 +168,8 @@ public static class BucketFileProviderConfigurationExtensions
         var containerName = builder.ContainerName;
         var client = new MinioClient().WithEndpoint(options.EndPoint).WithCredentials(options.AccessKey, options.SecretKey)
             .WithSSL(options.WithSSL).WithHttpClient(PartialContentAsOkHandler.HttpClient()).Build();
-        builder.Services.AddTransient<IFileProvider>(_ => new MinioFileProvider(client, containerName, options.EndPoint,
-            options.WithSSL, createBucketIfNotExists: true, options.BucketName, singleBucket: true));
+        builder.Services.AddTransient<IFileProvider>(_ => new MinioFileProvider(client, containerName,
+            createBucketIfNotExists: true, options.BucketName, singleBucket: true));
         return builder;
     }
 }

@@ -1,52 +1,69 @@
 /*
- * Typed facade that resolves the container named after TContainer through the factory and forwards
- * every operation to it. The name is the short type name without namespace, so
- * IFileContainer<AvatarContainer> uses the container "AvatarContainer". That name must match a
- * registered provider's container name.
+ * Binds a container name to one storage provider and forwards saves, deletes, existence checks,
+ * reads and direct links to it. Instances come from FileContainerFactory, which picks the provider
+ * by name, and the typed FileContainer<TContainer> wraps one of these. Every member is virtual, so
+ * a subclass can add behavior around the provider calls. ContainerName and ServiceProvider are
+ * kept for such subclasses; the methods here use only Provider.
  */
-using System.IO;
-
 namespace DalviZa.Common.FileStoring;
 
-public class FileContainer<TContainer> : IFileContainer<TContainer>, IFileContainer
+public class FileContainer : IFileContainer
 {
-    private readonly IFileContainer _container;
-public FileContainer(IFileContainerFactory blobContainerFactory )
+    protected string ContainerName { get; }
+
+    protected IFileProvider Provider { get; }
+    protected IServiceProvider ServiceProvider { get; } 
+
+    public FileContainer(
+        string containerName,
+        IFileProvider provider,
+        IServiceProvider serviceProvider
+        )
     {
-        // Resolution happens once, at construction. A missing provider therefore throws when this
-        // object is created, not on first use.
-        _container = blobContainerFactory.Create(typeof(TContainer).Name);
+        ContainerName = containerName;
+        Provider = provider;
+        ServiceProvider = serviceProvider;
     }
 
-    public Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default)
+    public virtual async Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default)
     {
-        return _container.DeleteAsync(name, cancellationToken);
+        // What happens when the name already exists and overrideExisting is false is decided by
+        // the provider.
+        await Provider.SaveAsync(name, stream, overrideExisting, cancellationToken);
     }
 
-    public Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default)
+    public virtual async Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default)
     {
-        return _container.ExistsAsync(name, cancellationToken);
-    }
-    [Obsolete("请使用GetOrNullAsync")]
-    public Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default)
-    {
-        return _container.GetAsync(name, cancellationToken);
+      return  await Provider.DeleteAsync(name, cancellationToken);
     }
 
-    public Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default)
+
+    public virtual async Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default)
     {
-        return _container.GetOrNullAsync(name, cancellationToken);
+       return await Provider.ExistsAsync(name, cancellationToken);
     }
 
-    public Task<Stream?> GetOrNullAsync(string name, long offset, long length, CancellationToken cancellationToken = default)
+    public virtual async Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default)
     {
-        return _container.GetOrNullAsync(name, offset,length, cancellationToken);
+       return await Provider.GetAsync(name, cancellationToken);
     }
 
-    public Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// 当文件存在时返回流，否则返回 null
+    /// </summary>
+    public virtual async Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default)
     {
-        // Forwards to the untyped container, which passes the call straight to its provider.
-        return _container.SaveAsync(name, stream, overrideExisting, cancellationToken);
+        return await Provider.GetOrNullAsync(name, cancellationToken);
+    }
+
+    public virtual async Task<Stream?> GetOrNullAsync(
+        string name,
+        long offset, long length,
+        CancellationToken cancellationToken = default)
+    {
+        // Offset and length reach the provider unchecked, so range handling and out-of-range
+        // behavior are the provider's.
+        return await Provider.GetOrNullAsync(name, offset, length, cancellationToken);
     }
 
     /// <summary>
@@ -54,6 +71,7 @@ public FileContainer(IFileContainerFactory blobContainerFactory )
     /// </summary>
     public virtual string DirectLink(string name)
     {
-        return _container.DirectLink(name);
+        // Link building is left entirely to the provider.
+        return Provider.DirectLink(name);
     }
 }

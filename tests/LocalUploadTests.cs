@@ -18,7 +18,7 @@ public class LocalUploadTests
     private readonly IFreeSql _fsql = new InMemoryFreeSql();
     private readonly Dictionary<string, string?> _settings = Settings("FileUploadOptions", "Local", ("DirectLinkHost", "http://files.test"));
 
-    [Fact] // J1, J3
+    [Fact]
     public async Task Saves_a_file_and_reads_it_back_whole_and_by_range()
     {
         var helper = UploadHelper(_settings);
@@ -57,7 +57,7 @@ public class LocalUploadTests
         Assert.True((await helper.SaveFileAsync(Bytes("\uFEFFtext"), _fsql, "notes.TXT", "docs")).Successful);
     }
 
-    [Fact] // J4, J7
+    [Fact]
     public async Task Looks_records_up_with_their_links()
     {
         var helper = UploadHelper(_settings);
@@ -77,7 +77,7 @@ public class LocalUploadTests
         Assert.Equal($"http://files.test/{pdf.Path}", helper.GetDirectLink(pdf));
     }
 
-    [Fact] // J5
+    [Fact]
     public async Task Removes_a_file()
     {
         var helper = UploadHelper(_settings);
@@ -99,7 +99,7 @@ public class LocalUploadTests
         return stream.ToArray();
     }
 
-    [Fact] // J6
+    [Fact]
     public async Task Overwrites_a_file_keeping_a_backup()
     {
         var helper = UploadHelper(_settings);
@@ -142,7 +142,7 @@ public class LocalUploadTests
         Assert.Equal(compound.ToArray(), await helper.GetFileByteByCodeAsync(_fsql, old.Code));
     }
 
-    [Fact] // J2
+    [Fact]
     public async Task Saves_an_image_resized_as_jpeg()
     {
         var helper = UploadHelper(_settings);
@@ -152,7 +152,7 @@ public class LocalUploadTests
         Assert.Equal((32, 24, JpegFormat.Instance), (image.Width, image.Height, format));
     }
 
-    [Fact] // J8
+    [Fact]
     public async Task Stores_a_smaller_preview_of_an_image()
     {
         var helper = UploadHelper(Settings("FileUploadOptions", "Local", ("UsePreviewImage", "true"), ("Quality", "80")));
@@ -165,7 +165,7 @@ public class LocalUploadTests
         Assert.Null(await helper.GetPreviewImage(uncompressed));
     }
 
-    [Fact] // J10
+    [Fact]
     public void Compresses_an_image_to_half_its_size()
     {
         var compressed = new ImageHelper().ImageCompress(Png(64, 48), 0);
@@ -175,7 +175,7 @@ public class LocalUploadTests
         Assert.Equal(Read(new ImageHelper().ImageCompress(Png(64, 48), 100)), Read(new ImageHelper().ImageCompress(Png(64, 48), 0)));
     }
 
-    [Fact] // J21
+    [Fact]
     public void Copies_streams()
     {
         var source = Bytes("abcdef");
@@ -186,7 +186,7 @@ public class LocalUploadTests
         Assert.Equal(0, source.Position);
     }
 
-    [Fact] // J13
+    [Fact]
     public async Task Local_disk_container_keeps_files_under_the_upload_folder()
     {
         var container = Build(_settings, s => s.AddUploadFile()).Services.GetRequiredService<IFileContainer>();
@@ -203,7 +203,7 @@ public class LocalUploadTests
         await Assert.ThrowsAsync<FileNotFoundException>(() => container.GetAsync("a/b/c.txt"));
     }
 
-    [Fact] // J11
+    [Fact]
     public async Task Typed_upload_alone_resolves_its_helper()
     {
         var settings = Settings("Avatars", "Local");
@@ -212,7 +212,7 @@ public class LocalUploadTests
         Assert.True(File.Exists(Path.Combine(settings["Avatars:UploadDir"]!, saved.Path)));
     }
 
-    [Fact] // J18
+    [Fact]
     public async Task Resolves_each_container_by_its_name()
     {
         var settings = _settings.Concat(Settings("Avatars", "Local")).ToDictionary();

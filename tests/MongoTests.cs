@@ -15,7 +15,7 @@ public class MongoTests
     private static Dictionary<string, string?> MongoSettings() => Settings("FileUploadOptions", "Mongo",
         ("ConnectionString", Setting("MONGO_URL")), ("DatabaseName", $"d{Guid.NewGuid():N}"));
 
-    [Fact] // J15
+    [Fact]
     public async Task GridFS_saves_reads_and_removes_files()
     {
         var helper = UploadHelper(MongoSettings());

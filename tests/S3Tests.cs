@@ -22,7 +22,7 @@ public class S3Tests
     private static Dictionary<string, string?> S3Settings(string section, string mode) => Settings(section, mode,
         ("EndPoint", Setting("S3_ENDPOINT")), ("AccessKey", "S3RVER"), ("SecretKey", "S3RVER"), ("BucketName", $"{mode.ToLower()}-files"));
 
-    [Fact] // J14
+    [Fact]
     public async Task Minio_saves_reads_links_and_removes_files()
     {
         var settings = S3Settings("FileUploadOptions", "Minio");
@@ -70,7 +70,7 @@ public class S3Tests
         Assert.Equal("https://files.test/b/c.txt", services.GetRequiredService<IFileContainer>().DirectLink("b/c.txt"));
     }
 
-    [Theory] // J16, J17
+    [Theory]
     [InlineData("OBS")]
     [InlineData("OSS")]
     public async Task Typed_containers_save_read_and_remove_files_in_one_bucket(string mode)
@@ -89,7 +89,7 @@ public class S3Tests
         Assert.Null(await helper.GetFileByteByCodeAsync(_fsql, saved.Code));
     }
 
-    [Fact] // J9
+    [Fact]
     public async Task Obs_thumbnail_is_the_image_scaled_down()
     {
         var services = Build(S3Settings("Obs", "OBS"), s => s.AddUploadFile<ObsFiles>("Obs")).Services;

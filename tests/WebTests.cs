@@ -22,7 +22,7 @@ public class WebTests
         return (app, app.GetTestClient());
     }
 
-    [Fact] // J12
+    [Fact]
     public async Task Serves_saved_files_under_uploads()
     {
         var settings = Settings("FileUploadOptions", "Local");
@@ -32,7 +32,7 @@ public class WebTests
         Assert.Equal(png, await client.GetByteArrayAsync($"/uploads/{saved.Data.Path}"));
     }
 
-    [Theory] // J19
+    [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public async Task Exception_handler_answers_with_a_json_failure(bool returnDetailInfo)
@@ -44,7 +44,7 @@ public class WebTests
         Assert.Equal(returnDetailInfo ? "broken" : null, (string?)body.SelectToken("Data.Message"));
     }
 
-    [Fact] // J20
+    [Fact]
     public async Task Middleware_answers_with_json()
     {
         var (app, client) = await Start([], s => s.AddFakeLogging(), app => app.UseMiddleware<GlobalExceptionMiddleware>());

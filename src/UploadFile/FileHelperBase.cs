@@ -141,7 +141,6 @@ namespace DalviZa.Common.UploadFile
 
             if (source != null)
             {
-                var option = source.SaveFileMode ?? _options.SaveFileMode;
                 data = await this.GetBytes(source);
             }
             return data;
@@ -188,22 +187,22 @@ namespace DalviZa.Common.UploadFile
             }
             // The name check runs first and the content check second. Both must pass, so renaming
             // a file to an allowed extension is not enough if its bytes match no allowed type.
-            var res = CheckFileType(_options, fileName, module);
-            if (!res.Item1)
+            var nameCheck = CheckFileType(_options, fileName, module);
+            if (!nameCheck.Item1)
             {
-                return ResultModel.Failed<FileAttachment>(res.Item2);
+                return ResultModel.Failed<FileAttachment>(nameCheck.Item2);
             }
             // GetFileExtension reads the whole stream and then puts Position back to 0. SaveAsync
             // below depends on that to store the file from its first byte.
-            var res1 = CheckFileType(_options, fileData, module);
-            if (!res1.Item1)
+            var contentCheck = CheckFileType(_options, fileData, module);
+            if (!contentCheck.Item1)
             {
-                return ResultModel.Failed<FileAttachment>(res1.Item2);
+                return ResultModel.Failed<FileAttachment>(contentCheck.Item2);
             }
-            var res2 = CheckFileSize(_options, module, fileData.Length);
-            if (!res2.Item1)
+            var sizeCheck = CheckFileSize(_options, module, fileData.Length);
+            if (!sizeCheck.Item1)
             {
-                return ResultModel.Failed<FileAttachment>(res2.Item2);
+                return ResultModel.Failed<FileAttachment>(sizeCheck.Item2);
             }
             var ext = GetExt(fileName);
             var vm = new FileAttachment()
@@ -387,13 +386,11 @@ namespace DalviZa.Common.UploadFile
                 }
                 else
                 {
-                    long position = 0L;
                     byte[] buffer = new byte[8192];
-                    int num = 0;
-                    while ((num = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    int count = 0;
+                    while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        memoryStream.Write(buffer, 0, num);
-                        position += num;
+                        memoryStream.Write(buffer, 0, count);
                     }
                 }
                 stream.Dispose();
@@ -510,7 +507,7 @@ namespace DalviZa.Common.UploadFile
         protected (List<string>, string) GetFileTypeList(FileUploadOptions options, string module)
         {
             var fileTypeList = options.FileTypeList;
-            var TypeWrongMsg = options.TypeWrongMsg ;
+            var typeWrongMsg = options.TypeWrongMsg ;
             if (options.EnableModuleOptions && !module.EqualsIgnoreCase(DefaultFileModuleName))
             {
                var  theModule = options.Modules.Where(a => a.Name.EqualsIgnoreCase(module)).FirstOrDefault();
@@ -521,11 +518,11 @@ namespace DalviZa.Common.UploadFile
 
                 if(theModule != null && theModule.TypeWrongMsg.NotNull())
                 {
-                    TypeWrongMsg = theModule.TypeWrongMsg;
+                    typeWrongMsg = theModule.TypeWrongMsg;
                 }
             }
 
-            return (fileTypeList, TypeWrongMsg);
+            return (fileTypeList, typeWrongMsg);
 
         }
         /// <summary>
@@ -547,15 +544,15 @@ namespace DalviZa.Common.UploadFile
         /// </summary>
         protected string GetExt(string fileName)
         {
-            var ext2 = string.Empty;
+            var ext = string.Empty;
             if (!string.IsNullOrEmpty(fileName))
             {
                 //按.分离出扩展名
                 var index = fileName.LastIndexOf('.');
-                ext2 = fileName.Substring(index + 1);
+                ext = fileName.Substring(index + 1);
             }
 
-            return ext2;
+            return ext;
         }
         /// <summary>
         /// The limit is in bytes. The message shows it in whole MB by integer division, so 10485760
@@ -593,7 +590,7 @@ namespace DalviZa.Common.UploadFile
         public virtual async Task<IResultModel<FileAttachment>> OverwriteFileAsync(Stream fileData, IFreeSql fsql, string fileName, string oldCode, bool isBackup = false, string backupGroupName = "backups")
         {
             //新文件的存储路径（存储地址可能会和原先不一致，需要传递新文件地址）
-            var newGetStoringPath = "";
+            var newStoringName = "";
             //source最终需要返回给前端数据
             var source = await fsql.Select<FileAttachment>().Where(x => x.IsDeleted == false && x.Code.Equals(oldCode)).FirstAsync();
             if (source == null)
@@ -645,12 +642,12 @@ namespace DalviZa.Common.UploadFile
             //获取新文件的存储名字
             if(source.SaveFileMode == SaveFileModeEnum.Minio)
             {
-                newGetStoringPath = source.GroupName + "/" + source.Path;
+                newStoringName = source.GroupName + "/" + source.Path;
 
             }
             else
             {
-                newGetStoringPath = source.Path;
+                newStoringName = source.Path;
             }
 
             //更新上传时间和文件大小
@@ -661,7 +658,7 @@ namespace DalviZa.Common.UploadFile
           
             // overrideExisting is required here because the target name already holds the old
             // file.
-            await _fileContainer.SaveAsync(newGetStoringPath, fileData, overrideExisting: true);
+            await _fileContainer.SaveAsync(newStoringName, fileData, overrideExisting: true);
             if(fsql != null)
             {
                 // Only the upload time and length change in the record. The name, extension and

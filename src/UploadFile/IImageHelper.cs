@@ -8,5 +8,5 @@ public interface IImageHelper
     /// <summary>
     /// Returns the compressed image as a new stream at the given quality.
     /// </summary>
-    Stream ImageCompress(Stream orign, int quality);
+    Stream ImageCompress(Stream origin, int quality);
 }

@@ -5,7 +5,6 @@
  */
 using DalviZa.Common.UploadFile.Extensions;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Processing;
 
@@ -16,13 +15,12 @@ public class ImageHelper : IImageHelper
         /// <summary>
         /// 图片等比例压缩
         /// </summary>
-        /// <param name="orign">原图流</param>
-        public Stream ImageCompress(Stream orign, int quality)
+        /// <param name="origin">原图流</param>
+        public Stream ImageCompress(Stream origin, int quality)
         {
                 #region 压缩
-                var buffer = orign.ToMemoryStream();
-                IImageDecoder imgDecoder = new JpegDecoder { IgnoreMetadata = true };
-                // ToMemoryStream has read orign to its end: the image is decoded from the copy.
+                var buffer = origin.ToMemoryStream();
+                // ToMemoryStream has read origin to its end: the image is decoded from the copy.
                 buffer.Position = 0;
                 using (var image = Image.Load(buffer))
                 {
@@ -48,7 +46,6 @@ public class ImageHelper : IImageHelper
                                 // On any encoding error, the partly written stream is released and
                                 // the caller gets null instead of an exception.
                                 outputStream.Dispose();
-                                outputStream = null;
                                 return null;
                         }
                         finally

@@ -20,11 +20,11 @@ public class DefaultFileProviderSelector : IFileProviderSelector
         {
             throw new Exception("请先配置FileStoring");
         }
-        foreach (var blobProvider in _fileProviders)
+        foreach (var fileProvider in _fileProviders)
         {
-            if (blobProvider.ContainerName() == containerName)
+            if (fileProvider.ContainerName() == containerName)
             {
-                return blobProvider;
+                return fileProvider;
             }
         }
         throw new Exception("未找到对应的fileProvider");

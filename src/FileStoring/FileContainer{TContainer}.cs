@@ -11,11 +11,11 @@ namespace DalviZa.Common.FileStoring;
 public class FileContainer<TContainer> : IFileContainer<TContainer>, IFileContainer
 {
     private readonly IFileContainer _container;
-public FileContainer(IFileContainerFactory blobContainerFactory )
+public FileContainer(IFileContainerFactory fileContainerFactory )
     {
         // Resolution happens once, at construction. A missing provider therefore throws when this
         // object is created, not on first use.
-        _container = blobContainerFactory.Create(typeof(TContainer).Name);
+        _container = fileContainerFactory.Create(typeof(TContainer).Name);
     }
 
     public Task<bool> DeleteAsync(string name, CancellationToken cancellationToken = default)

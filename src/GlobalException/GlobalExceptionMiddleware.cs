@@ -47,7 +47,7 @@ public class GlobalExceptionMiddleware
             context.Response.ContentType = "application/json";
             // The status is set to 500 before the body is built, so the reply's code field reads
             // 500. Setting it after the response has started throws, and the catch rethrows that.
-            context.Response.StatusCode = 500;
+            context.Response.StatusCode = StatusCodes.Status500InternalServerError;
             return context.Response.WriteAsync(JsonConvert.SerializeObject(new { code = context.Response.StatusCode, msg = "Something went wrong !Internal Server Error" }));
         }
         catch (Exception)

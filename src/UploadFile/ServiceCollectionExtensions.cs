@@ -45,11 +45,11 @@ public static class ServiceCollectionExtensions
                 services.Configure<FileUploadOptions>(configurationAction);
                 // Get returns null when the section is missing or empty, so the next line throws
                 // in that case.
-                var fileProviderConfigurations = configurationAction.Get<FileUploadOptions>();
-                var saveFileModel = fileProviderConfigurations.SaveFileMode;
+                var uploadOptions = configurationAction.Get<FileUploadOptions>();
+                var saveFileMode = uploadOptions.SaveFileMode;
                 // An unmatched mode registers no storage at all, whereas the generic overload
                 // falls back to OBS.
-                switch (saveFileModel)
+                switch (saveFileMode)
                 {
                         case Model.SaveFileModeEnum.Local:
                                 // nameof yields the string "FileUploadOptions", and that string
@@ -105,9 +105,9 @@ public static class ServiceCollectionExtensions
                 // FileUploadOptions<TContainer> is a distinct options type, so each container type
                 // gets its own bound settings.
                 services.Configure<FileUploadOptions<TContainer>>(configuration);
-                var fileProviderConfigurations = configuration.Get<FileUploadOptions<TContainer>>();
-                var saveFileModel = fileProviderConfigurations.SaveFileMode;
-                switch (saveFileModel)
+                var uploadOptions = configuration.Get<FileUploadOptions<TContainer>>();
+                var saveFileMode = uploadOptions.SaveFileMode;
+                switch (saveFileMode)
                 {
                         case Model.SaveFileModeEnum.Local:
                                 services.AddFileStoring<TContainer>(configurationSectionName).UseFileSystem();

@@ -640,15 +640,7 @@ namespace DalviZa.Common.UploadFile
             }
 
             //获取新文件的存储名字
-            if(source.SaveFileMode == SaveFileModeEnum.Minio)
-            {
-                newStoringName = source.GroupName + "/" + source.Path;
-
-            }
-            else
-            {
-                newStoringName = source.Path;
-            }
+            newStoringName = GetStoringName(source);
 
             //更新上传时间和文件大小
           
